@@ -52,10 +52,8 @@ static class Program
         int frames = (int)Math.Round(scene.seconds / scene.step);
         for (int i = 1; i <= frames; i++)
         {
-            float t = i * scene.step;
-            scene.Move(t);
-            Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + scene.step * TimeWarp.CurrentRate);
-            AddonLoader.Instance.Frame(scene.step);
+            scene.Frame(AddonLoader.Instance);
+            float t = scene.time;
             if (Math.Abs(t - Math.Round(t)) < scene.step / 2)
                 foreach (Scene.Mover m in scene.vessels)
                     PrintVessel(m);

@@ -22,7 +22,7 @@ public class Scene
 
     public readonly List<Mover> vessels = new List<Mover>();
     public readonly List<(PQ quad, ScatterColliderData data)> quadData = new List<(PQ, ScatterColliderData)>();
-    public float seconds = 30f, step = 0.1f, warp = 1f;
+    public float seconds = 30f, step = 0.1f, warp = 1f, time;
     public double startUT;
     readonly List<(float from, float to, float rate)> warps = new List<(float, float, float)>();
     GameObject camera;
@@ -68,7 +68,7 @@ public class Scene
         {
             GameObject quadGo = new GameObject("quad" + q++);
             quadGo.transform.SetParent(sphereGo.transform, false);
-            quadGo.transform.localPosition = V3(qn.GetValue("center")) - centre;
+            quadGo.transform.localPosition = V3(qn.GetValue("center") ?? "0,0,0") - centre;
             PQ pq = quadGo.AddComponent<PQ>();
             pq.sphereRoot = pqs;
             pq.subdivision = (int)Num(qn, "subdivision", pqs.maxLevel);
@@ -148,6 +148,16 @@ public class Scene
         s.camera.AddComponent<Camera>();
         s.Move(0f);
         return s;
+    }
+
+    // One frame: the world moves on by a step, the clock by the step at the warp rate, then the
+    // addons run.
+    public void Frame(AddonLoader loader)
+    {
+        time += step;
+        Move(time);
+        Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + step * TimeWarp.CurrentRate);
+        loader.Frame(step);
     }
 
     // Each vessel moves from its start to its end by its arrival time; the active one is the last

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
+// One loader is one run of the game.
 public class AddonLoader
 {
     public static AddonLoader Instance { get; } = new AddonLoader();
