@@ -986,7 +986,7 @@ namespace PelreBex
             if (!S.killKerbals)
             {
                 // With killKerbals off, the Kerbal is held at 98 % of maxTemp instead of dying.
-                SetTemp(p, p.maxTemp * 0.98);
+                p.temperature = p.skinTemperature = p.maxTemp * 0.98;
                 return;
             }
             ScreenMessages.PostScreenMessage(v.vesselName + " " + how + ".", 6f, ScreenMessageStyle.UPPER_CENTER);
