@@ -490,6 +490,8 @@ namespace PelreBex
                     // The brightness swings between 1 − pulse and 1. For example, pulse 0.4 gives
                     // 0.6 to 1.0.
                     float pulse = 1f - f.pulse * 0.5f + f.pulse * 0.5f * Mathf.Sin(t * f.pulseSpeed + s.phase);
+                    // The block is shared with the arcs, so their atlas cell is cleared first.
+                    mpb.Clear();
                     mpb.SetColor("_TintColor", Tint(f, s.fade * pulse));
                     s.mr.SetPropertyBlock(mpb);
                 }

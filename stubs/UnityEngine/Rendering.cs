@@ -116,6 +116,7 @@ namespace UnityEngine
         internal readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         public void SetColor(string prop, Color c) => colors[prop] = c;
         public void SetVector(string prop, Vector4 v) => vectors[prop] = v;
+        public void Clear() { colors.Clear(); vectors.Clear(); }
         public Color GetColor(string prop) => colors.TryGetValue(prop, out Color c) ? c : new Color(0, 0, 0, 0);
         public Vector4 GetVector(string prop) => vectors.TryGetValue(prop, out Vector4 v) ? v : new Vector4(0, 0, 0, 0);
         internal MaterialPropertyBlock Copy()
