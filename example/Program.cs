@@ -125,7 +125,8 @@ static class Program
                 {
                     MaterialPropertyBlock pb = new MaterialPropertyBlock();
                     r.GetPropertyBlock(pb);
-                    b.Append(", block _TintColor " + pb.GetColor("_TintColor") + " _MainTex_ST " + pb.GetVector("_MainTex_ST"));
+                    Vector4 st = pb.GetVector("_MainTex_ST");
+                    b.Append(", block _TintColor " + pb.GetColor("_TintColor") + (st.x != 0 ? " _MainTex_ST " + st : ""));
                 }
                 return b.ToString();
             case Light l:
