@@ -455,7 +455,7 @@ namespace PelreBex
                 g, f.turbulence * V, f.maxParticles);
             // Dust at 0.45–0.88 × v0 reaches about 0.2–0.77 × H, lower and tighter than the steam.
             p.dust = MakePS(t, "particulate", c.life * 0.9f, 0.45f * V, 0.88f * V, f.dustSize * c.H, f.dustGrow, f.coneAngle * 0.8f, radius * 0.7f,
-                g, f.turbulence * 0.5f * V, f.maxParticles / 2);
+                g, f.turbulence * 0.5f * V, f.maxParticles / 3);
             // resting puff: small wisps a short way up
             float ih = f.idleHeight * Mathf.Clamp(vtx.w, 0.3f, 1f);
             float iv = Mathf.Sqrt(2f * g * ih);
