@@ -113,7 +113,6 @@ namespace UnityEngine
         readonly float[] m;
         Matrix4x4(float[] m) { this.m = m; }
         public float this[int row, int col] => m == null ? (row == col ? 1f : 0f) : m[row * 4 + col];
-        public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -135,8 +134,6 @@ namespace UnityEngine
             this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
             this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
             this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
-
-        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(this[0, 3], this[1, 3], this[2, 3]);
     }
 
     public struct Color

@@ -60,7 +60,6 @@ namespace UnityEngine
             transform = AddComponent<Transform>();
             roots.Add(this);
         }
-        public GameObject() : this("New Game Object") { }
 
         public Transform transform { get; }
         public GameObject gameObject => this;
@@ -222,8 +221,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random(0);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        static readonly System.Random rng = new System.Random(0);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
     }
