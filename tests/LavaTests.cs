@@ -67,9 +67,6 @@ FLIGHT_SCENE
 
     const string Jeb = "VESSEL\n{\nname = Jeb\neva = true\nactiveFrom = 0\nmaxTemp = 800\n";
 
-    static LavaFeature Feature() => (LavaFeature)typeof(LavaHazards).GetField("features", BindingFlags.Static | BindingFlags.NonPublic)
-        .GetValue(null).GetType().GetProperty("Item").GetValue(typeof(LavaHazards).GetField("features", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), new object[] { "lavaRock" });
-
     [Fact]
     public void Overlay_follows_each_lava_instance_and_its_materials_flow()
     {
