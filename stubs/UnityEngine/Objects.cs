@@ -40,7 +40,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original is Mesh m) return (T)(Object)m.Copy();
-            if (original is Material mat) return (T)(Object)new Material(mat);
             throw new NotSupportedException("Instantiate of " + original.GetType().Name);
         }
 
