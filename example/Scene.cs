@@ -32,9 +32,10 @@ public class Scene
         string v = n.GetValue(key);
         return v == null ? def : float.Parse(v, CultureInfo.InvariantCulture);
     }
-    public static Vector3 V3(string s)
+    static float[] Floats(string s) => s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+    static Vector3 V3(string s)
     {
-        float[] p = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+        float[] p = Floats(s);
         return new Vector3(p[0], p[1], p[2]);
     }
 
@@ -93,7 +94,7 @@ public class Scene
                 foreach (string inst in sn.GetValues("instance"))
                 {
                     // x, y, z (quad-local), scale, rotation in degrees
-                    float[] p = inst.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+                    float[] p = Floats(inst);
                     PositionData pd = new PositionData { localPos = new Vector3(p[0], p[1], p[2]), localScale = Vector3.one * p[3], rotation = p[4], index = 0 };
                     placed.Add(pd);
                     GameObject go = new GameObject(name);

@@ -136,8 +136,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public static new void Destroy(Object o) => Object.Destroy(o);
-
         // Calls a script method by name, as the engine does; false when the script has none.
         public bool SendMessage(string method)
         {

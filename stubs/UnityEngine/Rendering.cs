@@ -119,12 +119,10 @@ namespace UnityEngine
         public void Clear() { colors.Clear(); vectors.Clear(); }
         public Color GetColor(string prop) => colors.TryGetValue(prop, out Color c) ? c : new Color(0, 0, 0, 0);
         public Vector4 GetVector(string prop) => vectors.TryGetValue(prop, out Vector4 v) ? v : new Vector4(0, 0, 0, 0);
-        internal MaterialPropertyBlock Copy()
+        internal void CopyTo(MaterialPropertyBlock into)
         {
-            MaterialPropertyBlock b = new MaterialPropertyBlock();
-            foreach (var kv in colors) b.colors[kv.Key] = kv.Value;
-            foreach (var kv in vectors) b.vectors[kv.Key] = kv.Value;
-            return b;
+            foreach (var kv in colors) into.colors[kv.Key] = kv.Value;
+            foreach (var kv in vectors) into.vectors[kv.Key] = kv.Value;
         }
     }
 
@@ -142,14 +140,16 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         // The block's values are copied in, as Unity does.
-        public void SetPropertyBlock(MaterialPropertyBlock b) => block = b?.Copy();
+        public void SetPropertyBlock(MaterialPropertyBlock b)
+        {
+            block = b == null ? null : new MaterialPropertyBlock();
+            b?.CopyTo(block);
+        }
         public bool HasPropertyBlock() => block != null;
         public void GetPropertyBlock(MaterialPropertyBlock into)
         {
-            into.colors.Clear(); into.vectors.Clear();
-            if (block == null) return;
-            foreach (var kv in block.colors) into.colors[kv.Key] = kv.Value;
-            foreach (var kv in block.vectors) into.vectors[kv.Key] = kv.Value;
+            into.Clear();
+            block?.CopyTo(into);
         }
     }
 
