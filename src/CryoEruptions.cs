@@ -80,6 +80,9 @@ namespace PelreBex
         {
             features = new Dictionary<string, EruptionFeature>();
             byPlacer.Clear();
+            // The largest values set so far; -1 until a node sets one, so the defaults don't join in.
+            float cfgRange = -1f;
+            int cfgActive = -1;
             foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes("NORLETRA_ERUPTIONS"))
             {
                 string en = Clean(n.GetValue("enabled"));
@@ -87,9 +90,9 @@ namespace PelreBex
                 string t = Clean(n.GetValue("testMode"));
                 if (t != null) testMode = t.ToLowerInvariant() == "true";
                 // Across several config nodes, range and maxActive only ever rise, so the largest
-                // value wins; range is at least 100 m.
-                if (n.GetValue("range") != null) range = Mathf.Max(range, Mathf.Max(100f, LavaHazards.F(n, "range", range)));
-                if (n.GetValue("maxActive") != null) maxActive = Math.Max(maxActive, (int)LavaHazards.F(n, "maxActive", maxActive));
+                // value set wins; range is at least 100 m.
+                if (n.GetValue("range") != null) range = cfgRange = Mathf.Max(cfgRange, Mathf.Max(100f, LavaHazards.F(n, "range", range)));
+                if (n.GetValue("maxActive") != null) maxActive = cfgActive = Math.Max(cfgActive, (int)LavaHazards.F(n, "maxActive", maxActive));
                 // maxWarp and testMode take the value of the last node that sets them.
                 maxWarp = LavaHazards.F(n, "maxWarp", maxWarp);
                 string tex = Clean(n.GetValue("texture"));
