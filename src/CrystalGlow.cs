@@ -123,7 +123,7 @@ namespace PelreBex
                         // slot. Anything short of that is dropped here.
                         if (string.IsNullOrEmpty(f.scatter) || f.meshes[0] == null || f.meshes[1] == null || f.meshes[2] == null || f.maxCount == 0)
                         {
-                            Debug.LogWarning("[PelreBex] [glow] skipping glow for " + f.scatter + " (no scatter/model)");
+                            Debug.LogWarning(LOG + "skipping glow for " + f.scatter + " (no scatter/model)");
                             continue;
                         }
                         string key = f.scatter;
@@ -133,7 +133,7 @@ namespace PelreBex
                         features[key] = f;
                         Debug.Log(LOG + (f.frames > 0 ? "animated arcs for " : "crystal glow for ") + f.scatter + ": up to " + f.maxCount + " within " + f.range + " m");
                     }
-                    catch (Exception e) { Debug.LogError("[PelreBex] [glow] bad GLOW_FEATURE: " + e.Message); }
+                    catch (Exception e) { Debug.LogError(LOG + "bad GLOW_FEATURE: " + e.Message); }
                 }
             }
         }
@@ -148,7 +148,7 @@ namespace PelreBex
             if (src == null) return null;
             try
             {
-                Mesh m = UnityEngine.Object.Instantiate(src) as Mesh;
+                Mesh m = UnityEngine.Object.Instantiate(src);
                 Vector3[] v = m.vertices;
                 Vector3[] nm = m.normals;
                 if (inflate != 0f && v != null && nm != null && nm.Length == v.Length)
@@ -179,7 +179,7 @@ namespace PelreBex
             }
             catch (Exception e)
             {
-                Debug.LogWarning("[PelreBex] [glow] mesh copy failed: " + e.Message);
+                Debug.LogWarning(LOG + "mesh copy failed: " + e.Message);
                 // If the copy fails, the uninflated source mesh is used as it is.
                 return src;
             }
