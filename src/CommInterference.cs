@@ -375,7 +375,7 @@ namespace PelreBex
                 float best = 0f;
                 Interferer bestF = null;
                 Transform bestQuad = null;
-                Vector3 bestLocal = new Vector3(0f, 0f, 0f);
+                Vector3 bestLocal = Vector3.zero;
 
                 foreach (QuadPos qp in quads.Values)
                 {

@@ -167,7 +167,7 @@ namespace PelreBex
             if (tex != null) m.SetTexture("_MainTex", tex);
             else Debug.LogWarning(LOG + "plume texture missing (" + texturePath + ") - particles will be square");
             m.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-            m.SetColor("_Color", new Color(1, 1, 1, 1));
+            m.SetColor("_Color", Color.white);
             m.hideFlags = HideFlags.DontSave;
             Debug.Log(LOG + "plume material: " + sh.name);
             return m;
@@ -526,7 +526,7 @@ namespace PelreBex
             ParticleSystem.ColorOverLifetimeModule col = ps.colorOverLifetime;
             col.enabled = true;
             Gradient grad = new Gradient();
-            grad.SetKeys(new[] { new GradientColorKey(new Color(1, 1, 1), 0f), new GradientColorKey(new Color(1, 1, 1), 1f) },
+            grad.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.06f), new GradientAlphaKey(0.75f, 0.6f), new GradientAlphaKey(0f, 1f) });
             col.color = new ParticleSystem.MinMaxGradient(grad);
 

@@ -170,7 +170,7 @@ namespace PelreBex
                 // Every vertex is white, so the vertex-color term of the particle shader never
                 // darkens the tint.
                 Color[] white = new Color[m.vertexCount];
-                for (int i = 0; i < white.Length; i++) white[i] = new Color(1f, 1f, 1f, 1f);
+                for (int i = 0; i < white.Length; i++) white[i] = Color.white;
                 m.colors = white;
                 // The mesh is held only by this code, so it is kept alive through unused-asset
                 // unloads.
@@ -533,7 +533,7 @@ namespace PelreBex
                 {
                     GameObject lg = new GameObject("arcLight");
                     lg.transform.SetParent(s.pivot != null ? s.pivot : s.go.transform, false);
-                    lg.transform.localPosition = new Vector3(0f, 0f, 0f);
+                    lg.transform.localPosition = Vector3.zero;
                     s.light = lg.AddComponent<Light>();
                     s.light.type = LightType.Point;
                     s.light.shadows = LightShadows.None;

@@ -8,7 +8,7 @@ namespace PelreBex
     {
         // Volcanic eruption
         public string scatter;            // cloud whose scatter transform the vents are local to
-        public Vector3 vent = new Vector3(0, 0, 0);   // legacy: single vent
+        public Vector3 vent = Vector3.zero;   // legacy: single vent
         /// <summary>
         /// Positions are in the scatter's local space; w holds each vent's own radius.
         /// </summary>

@@ -63,7 +63,7 @@ namespace PelreBex
         /// <summary>
         /// Defaults to opaque white.
         /// </summary>
-        public Color color = new Color(1, 1, 1, 1);
+        public Color color = Color.white;
         public Vector3 center;
         /// <summary>
         /// Unity's default for an unassigned Quaternion is all four components zero, not

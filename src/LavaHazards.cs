@@ -259,7 +259,7 @@ namespace PelreBex
                 // unchanged.
                 Color[] colors = new Color[copy.vertexCount];
                 for (int i = 0; i < colors.Length; ++i)
-                    colors[i] = new Color(1f, 1f, 1f, 1f);
+                    colors[i] = Color.white;
                 copy.colors = colors;
                 copy.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 r.glowMesh = copy;

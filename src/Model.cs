@@ -29,7 +29,7 @@ namespace PelreBex {
         public float inflate = 0.05f;
         public int maxCount = 200;
         public int align = -1;
-        public Vector3 pivot = new Vector3(0f, 0f, 0f);
+        public Vector3 pivot = Vector3.zero;
         public Color lightColor = new Color(0.7f, 0.55f, 1f, 1f);
         public float flareBoost = 2.5f;
         public float flareRadius = 40f;
