@@ -285,13 +285,13 @@ namespace PelreBex
             bool any = false;
             for (int ci = 0; ci < nc; ci++)
             {
-                object gq = cols.GetValue(ci);
-                string scn = gq == null ? null : CrystalGlow.fScatterName.GetValue(gq) as string;
+                object sc = cols.GetValue(ci);
+                string scn = sc == null ? null : CrystalGlow.fScatterName.GetValue(sc) as string;
                 EruptionFeature f = null;
                 // An align below zero means it has not been read yet; it is read from the scatter
                 // once and then kept.
                 if (scn != null && features.TryGetValue(scn, out f) && f.placer.align < 0)
-                    f.placer.align = CrystalGlow.ReadAlign(gq, scn);
+                    f.placer.align = CrystalGlow.ReadAlign(sc, scn);
                 byIndex[ci] = f;
                 if (f != null) any = true;
             }
@@ -374,12 +374,10 @@ namespace PelreBex
                         // Time to rise and fall back to the vent: 2 × 27.3 / 1.86 ≈ 29 s for the
                         // example above.
                         c.life = 2f * c.v0 / g;
-                        bool act;
-                        c.strength = Strength(f, c.id, now, c.life, out c.elapsed, out act);
+                        c.strength = Strength(f, c.id, now, c.life, out c.elapsed, out c.erupting);
                         // During warp a vent can still count as erupting, which keeps its sort
                         // place, but it emits nothing and gives no idle wisps.
                         if (inWarp) c.strength = 0f;
-                        c.erupting = act;
                         c.idle = f.idleRate > 0f && d < f.idleRange && !inWarp;
                         if (c.erupting || c.idle) cands.Add(c);
                     }

@@ -809,7 +809,7 @@ namespace PelreBex
         void UpdateLights()
         {
             float now = Time.time;
-            Vessel cam = FlightGlobals.ActiveVessel;
+            Vessel active = FlightGlobals.ActiveVessel;
 
             // flicker every light, cull the ones too far away for anyone to see
             foreach (LavaInstance inst in instances.Values)
@@ -830,8 +830,8 @@ namespace PelreBex
             // their last state; maxLights of 0 or less leaves them all off.
             if (Time.time < nextLightCull) return;
             nextLightCull = Time.time + 0.5f;
-            if (cam == null) return;
-            Vector3 cp = cam.transform.position;
+            if (active == null) return;
+            Vector3 cp = active.transform.position;
 
             lightSort.Clear();
             foreach (LavaInstance inst in instances.Values)
