@@ -225,7 +225,7 @@ namespace PelreBex
                             Vector3 t = V3(rn.GetValue("tilt"));
                             r.tilt = Quaternion.Euler(t.x, t.y, t.z);
                             r.speed = F(rn, "speed", 5f);
-                            // v7.2 layer controls (all optional): per-layer DDS texture,
+                            // layer controls (all optional): per-layer DDS texture,
                             // shader class, tint, opacity
                             if (rn.GetValue("texture") != null) r.texture = rn.GetValue("texture").Trim();
                             if (rn.GetValue("shader") != null) r.shader = rn.GetValue("shader").Split(new[] { "//" }, StringSplitOptions.None)[0].Trim().ToLowerInvariant();
@@ -295,7 +295,7 @@ namespace PelreBex
             if (ringMats.TryGetValue(key, out m) && m != null)
                 return m;
 
-            // v7.2 layered shader pick: additive, translucent or cutout where the
+            // layered shader pick: additive, translucent or cutout where the
             // layer asks for it, plain diffuse otherwise.
             Shader shader = r.shader == "additive"
                 ? FindShader("KSP/Particles/Additive", "Legacy Shaders/Particles/Additive", "Particles/Additive", "Mobile/Particles/Additive")
