@@ -103,7 +103,7 @@ namespace PelreBex
                 patch.Invoke(harmony, pArgs);
 
                 patched = true;
-                Debug.Log(LOG + "max-level terrain only for: " + string.Join(", ", new List<string>(names).ToArray()));
+                Debug.Log(LOG + "max-level terrain only for: " + string.Join(", ", names));
             }
             catch (Exception e)
             {
